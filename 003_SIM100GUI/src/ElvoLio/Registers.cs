@@ -187,6 +187,13 @@ namespace ElvoLio
             REG_Voltages_Battery = 228,
             REG_SIM100_ErrorFlags = 229,
             REG_MaximumWorkingVoltage = 240,
+            Maximum_Working_Voltage = REG_MaximumWorkingVoltage,
+
+            /// <summary>
+            /// Takes the excitation codes 0xDEADBE0F (negative), 0xDEADBE1F (off) and 0xDEADBE2F
+            /// (positive).
+            /// </summary>
+            Excitation_Control = 0x62,
         }
     }
 }

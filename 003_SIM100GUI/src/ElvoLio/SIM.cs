@@ -213,6 +213,16 @@ namespace ElvoLio
             return get_reply((UInt32)reg);
         }
 
+        /// <summary>
+        /// The channels read_voltage takes: battery negative, battery positive and chassis.
+        /// </summary>
+        public class Voltage_Selection
+        {
+            public const byte VoltNegative = 0;
+            public const byte VoltPositive = 1;
+            public const byte Chassis = 2;
+        }
+
         public double read_voltage(byte index)
         {
             if (index == 0) { return get_register(Registers.Addr.Voltage_0) * ElvoLio.Registers.Scaling.Voltage; } // convert to 1uV / port

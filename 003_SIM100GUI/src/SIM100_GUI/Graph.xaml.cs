@@ -24,13 +24,13 @@ namespace SIM100_GUI
         /// <summary>
         /// Adds one point to series 0, the only series created, and redraws it.
         /// </summary>
-        public void add(double x, double y)
+        public void add(double x_val, double y_val)
         {
             // Holding SyncRoot keeps the add and redraw together, so no other thread locking the
             // same object sees half an update.
             lock (g.SyncRoot)
             {
-                g.add_data(x, y,0);
+                g.add_data(x_val, y_val,0);
                 g.redraw();
             }
         }

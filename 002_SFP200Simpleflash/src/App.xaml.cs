@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace SFP200_Simpleflash {
+	public partial class App : Application {
+	}
+}
