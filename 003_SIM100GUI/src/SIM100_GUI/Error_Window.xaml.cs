@@ -143,12 +143,10 @@ namespace SIM100_GUI
 
         private void BTTN_Copytoclipboard_Click(object sender, RoutedEventArgs e)
         {
-            // Label_Title.ToString() returns the label's type name followed by its content, not
-            // the bare title. TextRange over the whole document also picks up the trailing
-            // paragraph break.
+            // TextRange over the whole document also picks up the trailing paragraph break.
             Clipboard.SetText(String.Empty +
                 "============= Start =============\n" +
-                Label_Title?.ToString() + "\n" +
+                Label_Title?.Content + "\n" +
                 "============= Main =============\n" +
                 new System.Windows.Documents.TextRange(Textbox_Main.Document.ContentStart, Textbox_Main.Document.ContentEnd).Text + "\n" +
                 "============= Trace =============\n" +

@@ -58,6 +58,8 @@ namespace SIM100_GUI
         public MainWindow()
         {            
             InitializeComponent();
+            // Started with --debug, the debug-only items, graphs and calibrations are shown.
+            debugging_enabled = Environment.GetCommandLineArgs().Contains("--debug");
 
             GraphValues = new ChartValues<double>();
             // Exceptions on non-UI threads end up here. The error is shown and the application
@@ -111,6 +113,7 @@ namespace SIM100_GUI
                 this.menu_button_getuptime.Visibility = System.Windows.Visibility.Collapsed;
                 this.menu_button_setExcitationNeg.Visibility = System.Windows.Visibility.Collapsed;
                 this.menu_button_setExcitationPos.Visibility = System.Windows.Visibility.Collapsed;
+                this.Menu_Item_Graphs.Visibility = System.Windows.Visibility.Collapsed;
             }
             if( !debugging_enabled )
             { 
@@ -491,9 +494,8 @@ namespace SIM100_GUI
             getandupdateRegisters(this.SpareCompactRegs);
 
 
-            // `.Milliseconds` is only the millisecond part of the TimeSpan. A 1.2 s tick would
-            // show 200.
-            this.Label_Duration.Content = (this.Label_Duration.Tag as string).Replace("#", (DateTime.Now -current_tick).Milliseconds.ToString());
+            // The whole duration of this tick's work, in ms.
+            this.Label_Duration.Content = (this.Label_Duration.Tag as string).Replace("#", Math.Round((DateTime.Now -current_tick).TotalMilliseconds,0).ToString());
         }
         
         
