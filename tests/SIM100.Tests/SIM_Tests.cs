@@ -72,21 +72,17 @@ namespace SIM100.Tests
                 sim.send_data(reg, reg * 1000, 0);
             for (byte reg = 176; reg <= 181; reg++)
                 sim.send_data(reg, reg * 1000, 0);
-            var R = SIM.Isolation_Characterstic.Resistance;
-            var C = SIM.Isolation_Characterstic.Capacitance;
-            Assert.Equal(160000, sim.read_isolation(R, SIM.Isolation_Property.Negative));
-            Assert.Equal(161000, sim.read_isolation(R, SIM.Isolation_Property.Negative_Uncertainty));
-            Assert.Equal(162000, sim.read_isolation(R, SIM.Isolation_Property.Positive));
-            Assert.Equal(163000, sim.read_isolation(R, SIM.Isolation_Property.Positive_Uncertainty));
-            Assert.Equal(164000, sim.read_isolation(R, SIM.Isolation_Property.Parallel));
-            Assert.Equal(165000, sim.read_isolation(R, SIM.Isolation_Property.Parallel_Uncertainty));
-            // Capacitances come back divided by 1000, their uncertainties raw.
-            Assert.Equal(176, sim.read_isolation(C, SIM.Isolation_Property.Negative));
-            Assert.Equal(177000, sim.read_isolation(C, SIM.Isolation_Property.Negative_Uncertainty));
-            Assert.Equal(178, sim.read_isolation(C, SIM.Isolation_Property.Positive));
-            Assert.Equal(179000, sim.read_isolation(C, SIM.Isolation_Property.Positive_Uncertainty));
-            Assert.Equal(180, sim.read_isolation(C, SIM.Isolation_Property.Parallel));
-            Assert.Equal(181000, sim.read_isolation(C, SIM.Isolation_Property.Parallel_Uncertainty));
+            // Each property's offset from the negative value's register.
+            var offsets = new[] {
+                (SIM.Isolation_Property.Negative, 0), (SIM.Isolation_Property.Negative_Uncertainty, 1),
+                (SIM.Isolation_Property.Positive, 2), (SIM.Isolation_Property.Positive_Uncertainty, 3),
+                (SIM.Isolation_Property.Parallel, 4), (SIM.Isolation_Property.Parallel_Uncertainty, 5) };
+            foreach (var (property, offset) in offsets)
+            {
+                Assert.Equal((160 + offset) * 1000, sim.read_isolation(SIM.Isolation_Characterstic.Resistance, property));
+                // Capacitances come back divided by 1000, their uncertainties raw.
+                Assert.Equal((176 + offset) * (offset % 2 == 1 ? 1000 : 1), sim.read_isolation(SIM.Isolation_Characterstic.Capacitance, property));
+            }
             sim.close();
         }
 
