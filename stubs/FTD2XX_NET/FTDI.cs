@@ -119,9 +119,6 @@ namespace FTD2XX_NET
         /// </summary>
         bool take_frame()
         {
-            int start = received.IndexOf((byte)'s');
-            if (start < 0) { received.Clear(); return false; }
-            received.RemoveRange(0, start);
             if (received.Count < 3)
                 return false;
             int length = received[2];
