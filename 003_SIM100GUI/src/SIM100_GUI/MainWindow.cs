@@ -597,12 +597,13 @@ namespace SIM100_GUI
             if (menu_button_enable_logging.IsChecked == true)
             {
                 bool error = false;
+                bool error_debug = false;
                 try
                 {
                     // The debug logger is created only when the register window is open and
                     // debugging is enabled. Otherwise only the main logger exists.
                     if (Window_normalregs != null && debugging_enabled)
-                        loggerDebugRegisters = new simple_logger(out error, "Debug");
+                        loggerDebugRegisters = new simple_logger(out error_debug, "Debug");
 
                     loggerRegisters = new simple_logger(out error, "");
                 }
@@ -616,9 +617,9 @@ namespace SIM100_GUI
                     return;
                 }
 
-                // The out flag reports a failure without an exception. Both loggers are dropped
+                // Either out flag reports a failure without an exception. Both loggers are dropped
                 // and the checkbox is reset.
-                if (error)
+                if (error || error_debug)
                 {
                     loggerDebugRegisters = null;
                     loggerRegisters = null;
