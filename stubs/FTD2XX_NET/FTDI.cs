@@ -1,11 +1,17 @@
 // Stand-in for the FTDI D2XX driver wrapper (FTD2XX_NET.FTDI), not the driver itself.
 // It offers one adapter with a fixed serial number and, behind it, a simulated SIM100 that
-// keeps a register table. Frames are 's', an id byte, a length byte, then the body: length 1
-// is a read request (16-bit little-endian address), answered with the address byte and the
-// stored register bytes (four zeros if never written); any other length writes the address
-// byte's register with the remaining bytes as sent. There is no bootloader behind it.
+// keeps a register table. Frames are 's', an id byte, a length byte, then the body. A frame
+// with the id 'v' is for the bootloader: it is answered with "ACK" and nothing is stored.
+// Otherwise length 1 is a read request (16-bit little-endian address), answered with the
+// address byte and the stored register bytes (four zeros if never written); any other length
+// writes the address byte's register with the remaining bytes as sent. Register 240 holds two
+// bytes and a write to it is answered like a read. Register 0xC1 takes commands: 0xDEADBE1F is
+// answered with the address and the tenths of a second since the module started, most
+// significant byte first, and 0x01234567 (reset) starts that count again. The excitation codes
+// written to 0x62 switch the excitation and are not stored. Commands are not stored.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Text;
 
@@ -32,7 +38,13 @@ namespace FTD2XX_NET
         {
             { 1, Encoding.ASCII.GetBytes("SIM1") },
             { 2, new byte[] { (byte)'0', (byte)'0', 0, 0 } },
+            { 5, Encoding.ASCII.GetBytes("1.0.") },
+            { 6, Encoding.ASCII.GetBytes("0   ") },
+            { 7, Encoding.ASCII.GetBytes("    ") },
+            { 240, new byte[2] },
         };
+
+        static readonly Stopwatch uptime = Stopwatch.StartNew();
 
         readonly List<byte> received = new List<byte>();
         readonly Queue<byte> answers = new Queue<byte>();
@@ -126,17 +138,36 @@ namespace FTD2XX_NET
             if (received.Count < 3 + body)
                 return false;
             byte address = received[3];
-            if (length == 1)
-            {
-                answers.Enqueue(address);
-                byte[] stored;
-                foreach (byte b in registers.TryGetValue(address, out stored) ? stored : new byte[4])
+            byte[] stored;
+            if (received[1] == (byte)'v')
+                foreach (byte b in Encoding.ASCII.GetBytes("ACK"))
                     answers.Enqueue(b);
-            }
+            else if (length == 1)
+                answer(address, registers.TryGetValue(address, out stored) ? stored : new byte[4]);
             else
-                registers[address] = received.GetRange(4, body - 1).ToArray();
+            {
+                byte[] data = received.GetRange(4, body - 1).ToArray();
+                uint code = data.Length == 4 ? (uint)(data[0] << 24 | data[1] << 16 | data[2] << 8 | data[3]) : 0;
+                if (address == 0xC1 && code == 0xDEADBE1F)
+                    answer(address, BitConverter.GetBytes((uint)(uptime.ElapsedMilliseconds / 100)).Reverse());
+                else if (address == 0xC1 && code == 0x01234567)
+                    uptime.Restart();
+                else if (address != 0xC1 && !(address == 0x62 && new uint[] { 0xDEADBE0F, 0xDEADBE1F, 0xDEADBE2F }.Contains(code)))
+                {
+                    registers[address] = data;
+                    if (address == 240)
+                        answer(address, data);
+                }
+            }
             received.RemoveRange(0, 3 + body);
             return true;
+        }
+
+        void answer(byte address, IEnumerable<byte> bytes)
+        {
+            answers.Enqueue(address);
+            foreach (byte b in bytes)
+                answers.Enqueue(b);
         }
 
         /// <summary>

@@ -178,9 +178,10 @@ namespace SIM100.Tests
         public void writes_and_reads_the_maximum_working_voltage_as_two_bytes()
         {
             var sim = connect();
+            // As Settings writes it: the value's bytes, then the echo, most significant byte first.
             sim.send_data((byte)Registers.Addr.Maximum_Working_Voltage, BitConverter.GetBytes((ushort)500), 0);
-            sim.send_request(Registers.Addr.Maximum_Working_Voltage);
-            Assert.Equal(new byte[] { 0x01, 0xF4 }, sim.get_reply((byte)Registers.Addr.Maximum_Working_Voltage, 2));
+            var bytes = sim.get_reply((byte)Registers.Addr.Maximum_Working_Voltage, 2);
+            Assert.Equal(500, (bytes[0] << 8) + bytes[1]);
             // A reply of another length is a read error.
             sim.send_request(Registers.Addr.Maximum_Working_Voltage);
             Assert.Null(sim.get_reply((byte)Registers.Addr.Maximum_Working_Voltage, 4));
