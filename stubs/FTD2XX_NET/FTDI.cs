@@ -138,12 +138,11 @@ namespace FTD2XX_NET
             if (received.Count < 3 + body)
                 return false;
             byte address = received[3];
-            byte[] stored;
             if (received[1] == (byte)'v')
                 foreach (byte b in Encoding.ASCII.GetBytes("ACK"))
                     answers.Enqueue(b);
             else if (length == 1)
-                answer(address, registers.TryGetValue(address, out stored) ? stored : new byte[4]);
+                answer(address, registers.TryGetValue(address, out byte[] stored) ? stored : new byte[4]);
             else
             {
                 byte[] data = received.GetRange(4, body - 1).ToArray();
