@@ -9,6 +9,7 @@
 // answered with the address and the tenths of a second since the module started, most
 // significant byte first, and 0x01234567 (reset) starts that count again. The excitation codes
 // written to 0x62 switch the excitation and are not stored. Commands are not stored.
+// As with a real adapter, only one handle at a time can have it open.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -46,6 +47,8 @@ namespace FTD2XX_NET
 
         static readonly Stopwatch uptime = Stopwatch.StartNew();
 
+        static FTDI holder;
+
         readonly List<byte> received = new List<byte>();
         readonly Queue<byte> answers = new Queue<byte>();
 
@@ -78,6 +81,9 @@ namespace FTD2XX_NET
         {
             if (!found)
                 return FT_STATUS.FT_DEVICE_NOT_FOUND;
+            if (holder != null && holder != this)
+                return FT_STATUS.FT_DEVICE_NOT_OPENED;
+            holder = this;
             received.Clear();
             answers.Clear();
             IsOpen = true;
@@ -88,6 +94,7 @@ namespace FTD2XX_NET
         {
             if (!IsOpen)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
+            holder = null;
             IsOpen = false;
             return FT_STATUS.FT_OK;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.Text;
 using ElvoLio;
+using FTD2XX_NET;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -46,6 +47,21 @@ namespace SIM100.Tests
             Assert.False(new SIM().initilize(string.Empty, 4));
             Assert.False(new SIM().initilize("NOSUCHFT", 4));
             Assert.False(new SIM().close());
+        }
+
+        [Fact]
+        public void refuses_a_module_that_is_not_a_sim100_and_frees_the_adapter()
+        {
+            var sim = connect();
+            sim.send_data(Registers.Addr.PartName_0, ascii_word("SFP2"), 0);
+            sim.close();
+            Assert.False(new SIM().initilize(adapter, 4));
+            // The adapter is free again; the part name is put back through it.
+            var ftdi = new FTDI();
+            Assert.Equal(FTDI.FT_STATUS.FT_OK, ftdi.OpenBySerialNumber(adapter));
+            uint written = 0;
+            ftdi.Write(new byte[] { (byte)'s', (byte)'n', 5, 1, (byte)'S', (byte)'I', (byte)'M', (byte)'1' }, 8, ref written);
+            ftdi.Close();
         }
 
         [Fact]

@@ -40,17 +40,20 @@ namespace ElvoLio
             // long.
             byte FTDI_TRANSFER_TIMEOUT = 20; // min value is 2
             SIM100_GUI.Debug_Logger.add("--- checking SetTimeouts");
-            if (ftdiDevice.SetTimeouts(FTDI_TRANSFER_TIMEOUT, FTDI_TRANSFER_TIMEOUT) != FTDI.FT_STATUS.FT_OK) { return false; }
+            // From here on, a failed check closes the device again so that the port is not held.
+            if (ftdiDevice.SetTimeouts(FTDI_TRANSFER_TIMEOUT, FTDI_TRANSFER_TIMEOUT) != FTDI.FT_STATUS.FT_OK) { ftdiDevice.Close(); return false; }
             SIM100_GUI.Debug_Logger.add("--- checking SetLatency");
-            if (ftdiDevice.SetLatency(2) != FTDI.FT_STATUS.FT_OK) { return false; }
+            if (ftdiDevice.SetLatency(2) != FTDI.FT_STATUS.FT_OK) { ftdiDevice.Close(); return false; }
             SIM100_GUI.Debug_Logger.add("--- checking SetBaudRate");
-            if (ftdiDevice.SetBaudRate(156250) != FTDI.FT_STATUS.FT_OK) { return false; }
+            if (ftdiDevice.SetBaudRate(156250) != FTDI.FT_STATUS.FT_OK) { ftdiDevice.Close(); return false; }
             SIM100_GUI.Debug_Logger.add("--- checking read_partname");
-            string partname = read_partname();
+            string partname;
+            try { partname = read_partname(); }
+            catch { ftdiDevice.Close(); throw; }
             SIM100_GUI.Debug_Logger.add($"--- Got back read_partname ---> [{partname}]");
             // Reading the part name doubles as a check that the right kind of device answered at
             // this baud rate and CAN ID.
-            if (!partname.StartsWith("SIM10")) { return false; /* Wrong connection*/ }
+            if (!partname.StartsWith("SIM10")) { ftdiDevice.Close(); return false; /* Wrong connection*/ }
             SIM100_GUI.Debug_Logger.add($"--- Connected OK to FTDI port [{FTDI_Dongle_Name}] with CANID {CANID_Selector}");
             return true;
         }
