@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
@@ -427,41 +428,41 @@ namespace SIM100_GUI
             v.textbox_CleakPar_Uncertainty.Text = Capacitance_Leak_Parallel_Uncertainty.ToString() + " %";
             v.textbox_Leakage_Location.Text = Leakage_Location.ToString() + " %";
 
-            // Logging
+            // Logging, with a decimal point in every culture so that no decimal comma adds a column
             loggerDebugRegisters?.write_row(
                 new string[] {
                         DateTime.Now.ToString("HH:mm:ss.fff"),
-                        Resistance_Leak_Negative.ToString(),
-                        Resistance_Leak_Negative_Uncertainty.ToString(),
-                        Resistance_Leak_Positive.ToString(),
-                        Resistance_Leak_Positive_Uncertainty.ToString(),
-                        Resistance_Leak_Parallel.ToString(),
-                        Resistance_Leak_Parallel_Uncertainty.ToString(),
+                        Resistance_Leak_Negative.ToString(CultureInfo.InvariantCulture),
+                        Resistance_Leak_Negative_Uncertainty.ToString(CultureInfo.InvariantCulture),
+                        Resistance_Leak_Positive.ToString(CultureInfo.InvariantCulture),
+                        Resistance_Leak_Positive_Uncertainty.ToString(CultureInfo.InvariantCulture),
+                        Resistance_Leak_Parallel.ToString(CultureInfo.InvariantCulture),
+                        Resistance_Leak_Parallel_Uncertainty.ToString(CultureInfo.InvariantCulture),
 
-                        Capacitance_Leak_Negative.ToString(),
-                        Capacitance_Leak_Negative_Uncertainty.ToString(),
-                        Capacitance_Leak_Positive.ToString(),
-                        Capacitance_Leak_Positive_Uncertainty.ToString(),
-                        Capacitance_Leak_Parallel.ToString(),
-                        Capacitance_Leak_Parallel_Uncertainty.ToString(),
+                        Capacitance_Leak_Negative.ToString(CultureInfo.InvariantCulture),
+                        Capacitance_Leak_Negative_Uncertainty.ToString(CultureInfo.InvariantCulture),
+                        Capacitance_Leak_Positive.ToString(CultureInfo.InvariantCulture),
+                        Capacitance_Leak_Positive_Uncertainty.ToString(CultureInfo.InvariantCulture),
+                        Capacitance_Leak_Parallel.ToString(CultureInfo.InvariantCulture),
+                        Capacitance_Leak_Parallel_Uncertainty.ToString(CultureInfo.InvariantCulture),
 
-                        Leakage_Location.ToString(),
+                        Leakage_Location.ToString(CultureInfo.InvariantCulture),
 
-                        Voltages[0].ToString(),
-                        Voltages[1].ToString(),
-                        Voltages[2].ToString(),
-                        Voltages[3].ToString(),
+                        Voltages[0].ToString(CultureInfo.InvariantCulture),
+                        Voltages[1].ToString(CultureInfo.InvariantCulture),
+                        Voltages[2].ToString(CultureInfo.InvariantCulture),
+                        Voltages[3].ToString(CultureInfo.InvariantCulture),
 
-                        Temperature.ToString(),
+                        Temperature.ToString(CultureInfo.InvariantCulture),
 
                         "0x"+Flags.ToString("X8"),
                         SFP.FTDI_read_CTS_Status().ToString(),
 
-                        ZRefs[0].ToString(),
-                        ZRefs[1].ToString(),
-                        Vleak.ToString(),
-                        ZRefs[2].ToString(),
-                        ZRefs[3].ToString()
+                        ZRefs[0].ToString(CultureInfo.InvariantCulture),
+                        ZRefs[1].ToString(CultureInfo.InvariantCulture),
+                        Vleak.ToString(CultureInfo.InvariantCulture),
+                        ZRefs[2].ToString(CultureInfo.InvariantCulture),
+                        ZRefs[3].ToString(CultureInfo.InvariantCulture)
                     }
                 );
         }

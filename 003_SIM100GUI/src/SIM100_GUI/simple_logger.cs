@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -102,7 +103,8 @@ namespace SIM100_GUI
                     " but got " + data.Length);
             }
 
-            f.WriteLine(string.Join(", ", data));
+            // Written with a decimal point in every culture, so no decimal comma adds a column.
+            f.WriteLine(string.Join(", ", data.Select(d => d.ToString(CultureInfo.InvariantCulture))));
         }
 
         public void write_row(params int[] data)
