@@ -100,11 +100,11 @@ namespace SIM100_GUI
                 var parsed_set = new Settings.Calibration_Settings_Parsed(settings);
                 parsed_set.savetofile(fwpreflashcalpath);
 
-                // This tests the version running before the flash, at or below 0.99 with a patch
-                // below 13, for example 0.99.12.
+                // This tests the version running before the flash, below 0.99.13, for example
+                // 0.99.12 or 0.98.20.
                 if (fw_major <= 0 &&
-                    fw_minor <= 99 &&
-                    fw_patch < 13
+                    (fw_minor < 99 ||
+                    fw_minor == 99 && fw_patch < 13)
                     )
                 {
                     MessageBox.Show("You are updating to a version of the firmware which invalidates the previous Offset calibration. " +
