@@ -107,8 +107,8 @@ namespace ElvoLio
         {
             byte modemstatus = 0;
             ftdiDevice.GetModemStatus(ref modemstatus);
-            // Compared with the whole status byte, so any other modem bit being set also gives 0.
-            if (modemstatus == 0x10)
+            // Only the CTS bit is looked at; the other modem bits may be set too.
+            if ((modemstatus & 0x10) != 0)
             {
                 return 1;   // this status bit returns a high (0x01) only when the line driver is pulling the CTS line to a low (<1V)
             }
@@ -473,7 +473,7 @@ namespace ElvoLio
             try
             {
                 // The cast truncates toward zero rather than rounding.
-                returndata = (int)(percent * SFP200_Simpleflash.CalValType_Float.max);
+                returndata = checked((int)(percent * SFP200_Simpleflash.CalValType_Float.max));
             }
             catch (Exception)
             {
