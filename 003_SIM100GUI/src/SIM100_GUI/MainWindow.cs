@@ -63,14 +63,14 @@ namespace SIM100_GUI
             debugging_enabled = Environment.GetCommandLineArgs().Contains("--debug");
 
             GraphValues = new ChartValues<double>();
-            // Exceptions on non-UI threads end up here. The error is shown and the application
-            // shuts down.
-            AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+            // Exceptions on non-UI threads end up here. The error is shown on the UI thread, where
+            // windows can be made, and the application shuts down.
+            AppDomain.CurrentDomain.UnhandledException += (_, args) => Application.Current.Dispatcher.Invoke(() =>
             {
                 Error_Window temp = new Error_Window("Program failed in an unexpected mannar.", "Unhandled Exception!", args);
                 temp.ShowDialog();
                 Application.Current.Shutdown();
-            };
+            });
             // Exceptions raised on the UI dispatcher are handled the same way.
             Application.Current.DispatcherUnhandledException += (_, args) =>
             {
@@ -611,6 +611,7 @@ namespace SIM100_GUI
                 catch (Exception exp)
                 {
                     menu_button_enable_logging.IsChecked = false;
+                    loggerDebugRegisters?.close();
                     loggerDebugRegisters = null;
                     loggerRegisters = null;
                     Error_Window temp = new Error_Window("Failed to create logging file!\n" + exp, "Error");
@@ -618,11 +619,13 @@ namespace SIM100_GUI
                     return;
                 }
 
-                // Either out flag reports a failure without an exception. Both loggers are dropped
-                // and the checkbox is reset.
+                // Either out flag reports a failure without an exception. Both loggers are closed
+                // and dropped, and the checkbox is reset.
                 if (error || error_debug)
                 {
+                    loggerDebugRegisters?.close();
                     loggerDebugRegisters = null;
+                    loggerRegisters?.close();
                     loggerRegisters = null;
                     menu_button_enable_logging.IsChecked = false;
                     return;

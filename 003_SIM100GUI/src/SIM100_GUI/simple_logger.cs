@@ -119,7 +119,8 @@ namespace SIM100_GUI
 
         public void close()
         {
-            f.Close();
+            // A logger whose dialog was cancelled has no file to close.
+            f?.Close();
         }
     }
 
