@@ -760,17 +760,24 @@ namespace SIM100_GUI
             }
 
             string tag = (sender as MenuItem).Tag as string;
-            if (tag == "Negative")
+            try
             {
-                SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 0), 200);
+                if (tag == "Negative")
+                {
+                    SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 0), 200);
+                }
+                else if (tag == "Off")
+                {
+                    SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 16), 200);
+                }
+                else if (tag == "Positive")
+                {
+                    SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 32), 200);
+                }
             }
-            else if (tag == "Off")
+            catch (Exception)
             {
-                SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 16), 200);
-            }
-            else if (tag == "Positive")
-            {
-                SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 32), 200);
+                MessageBox.Show("Failed parsing or sending or verfying write.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             SFP.close();
         }
@@ -870,8 +877,14 @@ namespace SIM100_GUI
                 }
 
             }
-            catch
-            {}
+            catch (Exception exp)
+            {
+                // With polling stopped, the connection was opened here and is closed again.
+                if (!dispatcherTimer.IsEnabled)
+                    SFP.close();
+                Error_Window temp = new Error_Window("Failed to read the module's serial number, part name or firmware version!\n" + exp, "Error");
+                temp.ShowDialog();
+            }
         }
 
         private void menu_button_start_stop_Click(object sender, RoutedEventArgs e)
