@@ -388,10 +388,10 @@ namespace SIM100_GUI
                 // throws.
                 if (filepath == String.Empty)
                 {
-                    SaveFileDialog sfd = new SaveFileDialog();
-                    if (sfd.ShowDialog() == true)
+                    OpenFileDialog ofd = new OpenFileDialog();
+                    if (ofd.ShowDialog() == true)
                     {
-                        filepath = sfd.FileName;
+                        filepath = ofd.FileName;
                     }
                 }
                 var loadedparsed = JsonConvert.DeserializeObject<Calibration_Settings_Parsed>(File.ReadAllText(filepath));
