@@ -47,8 +47,10 @@ namespace SFP200_Simpleflash {
 			// used as the device index.
 			if (ftdiDevice.OpenByIndex((uint)comboBox.SelectedIndex) != FTDI.FT_STATUS.FT_OK)
 				return false;
-			if (ftdiDevice.SetBaudRate(156250) != FTDI.FT_STATUS.FT_OK)
+			if (ftdiDevice.SetBaudRate(156250) != FTDI.FT_STATUS.FT_OK) {
+				ftdiDevice.Close();
 				return false;
+			}
 			// Reads and writes give up after 1000 ms. A short read still returns the whole 3-byte
 			// buffer, and its unfilled bytes decode as zeros, so it never matches "ACK".
 			ftdiDevice.SetTimeouts(1000, 1000);
