@@ -226,7 +226,7 @@ namespace SIM100_GUI
             SIM.Spare_Read Voltages_Battery = SFP.read_spare(ElvoLio.Registers.Addr.REG_Voltages_Battery);
             v.textbox_Vbat.Text = Voltages_Battery.measurements[0].Value.ToString();
 
-            GraphValues.Add((double)Voltages_Battery.measurements[0].Value);
+            GraphValues.Add(Voltages_Battery.measurements[0].Value);
             // This keeps a rolling window of the last 100 battery-voltage samples for the bound
             // chart.
             if (GraphValues.Count > 100)
@@ -394,22 +394,22 @@ namespace SIM100_GUI
             // Now to update the graphs. 'x_pos' variables are used so that the graphs can have x data that follows
             // the graph as it is being filled.
             if (graph_voltages[0] != null)
-                graph_voltages[0].add(x_val: (double)x_pos_voltage++, y_val: Voltages[0]);
+                graph_voltages[0].add(x_val: x_pos_voltage++, y_val: Voltages[0]);
             if (graph_voltages[1] != null)
-                graph_voltages[1].add(x_val: (double)x_pos_voltage++, y_val: Voltages[1]);
+                graph_voltages[1].add(x_val: x_pos_voltage++, y_val: Voltages[1]);
             if (graph_voltages[2] != null)
-                graph_voltages[2].add(x_val: (double)x_pos_voltage++, y_val: Voltages[2]);
+                graph_voltages[2].add(x_val: x_pos_voltage++, y_val: Voltages[2]);
             if (graph_voltages[3] != null)
-                graph_voltages[3].add(x_val: (double)x_pos_voltage++, y_val: Voltages[3]);
+                graph_voltages[3].add(x_val: x_pos_voltage++, y_val: Voltages[3]);
 
             if (graph_temperature != null)
-                graph_temperature.add(x_val: (double)x_pos_temperature++, y_val: Temperature);
+                graph_temperature.add(x_val: x_pos_temperature++, y_val: Temperature);
 
             if (graph_resistance != null)
-                graph_resistance.add(x_val: (double)x_pos_resistance++, y_val: Resistance_Leak_Parallel);
+                graph_resistance.add(x_val: x_pos_resistance++, y_val: Resistance_Leak_Parallel);
 
             if (graph_capacitance != null)
-                graph_capacitance.add(x_val: (double)x_pos_capacitance++, y_val: Capacitance_Leak_Parallel);
+                graph_capacitance.add(x_val: x_pos_capacitance++, y_val: Capacitance_Leak_Parallel);
 
             // update debug UI
             v.textbox_voltage0.Text = Voltages[0].ToString();
@@ -726,7 +726,7 @@ namespace SIM100_GUI
             try
             {
                 // essentially getting a modified register
-                SFP.send_data(0xC1, BitConverter.GetBytes((uint)0xDEADBE0F + 16), 500);
+                SFP.send_data(0xC1, BitConverter.GetBytes(0xDEADBE0F + 16), 500);
                 byte [] reply = SFP.get_reply(0xC1, 4);
                 // The four reply bytes are put together most significant first, and the count is
                 // in units of 100 ms. For example, the bytes 00 00 03 E8 give 1000, which is
@@ -764,15 +764,15 @@ namespace SIM100_GUI
             {
                 if (tag == "Negative")
                 {
-                    SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 0), 200);
+                    SFP.send_data((byte)Registers.Addr.Excitation_Control, BitConverter.GetBytes(0xDEADBE0F + 0), 200);
                 }
                 else if (tag == "Off")
                 {
-                    SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 16), 200);
+                    SFP.send_data((byte)Registers.Addr.Excitation_Control, BitConverter.GetBytes(0xDEADBE0F + 16), 200);
                 }
                 else if (tag == "Positive")
                 {
-                    SFP.send_data(0x62, BitConverter.GetBytes((uint)0xDEADBE0F + 32), 200);
+                    SFP.send_data((byte)Registers.Addr.Excitation_Control, BitConverter.GetBytes(0xDEADBE0F + 32), 200);
                 }
             }
             catch (Exception)
