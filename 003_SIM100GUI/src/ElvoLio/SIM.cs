@@ -255,7 +255,7 @@ namespace ElvoLio
             reg = (property == Isolation_Property.Positive_Uncertainty) ? (byte)(reg + 3) : reg;
             reg = (property == Isolation_Property.Parallel) ? (byte)(reg + 4) : reg;
             reg = (property == Isolation_Property.Parallel_Uncertainty) ? (byte)(reg + 5) : reg;
-            double ret = get_register((Registers.Addr)reg) * 1d;
+            double ret = get_register((Registers.Addr)reg);
             if (characterstic == Isolation_Characterstic.Capacitance)
             {
                 if (property == Isolation_Property.Negative || property == Isolation_Property.Parallel || property == Isolation_Property.Positive)
@@ -324,9 +324,7 @@ namespace ElvoLio
 
         public static string bytes_to_hexstr(byte[] data)
         {
-            string hex = "0x" + BitConverter.ToString(data);
-            hex = hex.Replace("-", string.Empty);
-            return hex;
+            return "0x" + BitConverter.ToString(data).Replace("-", string.Empty);
         }
 
         /// <summary>
@@ -343,8 +341,7 @@ namespace ElvoLio
             Array.Reverse(word1);
             Array.Reverse(word2);
 
-            var str = string.Empty + Encoding.ASCII.GetString(word0) + Encoding.ASCII.GetString(word1) + Encoding.ASCII.GetString(word2);// report string buffer
-            return str;
+            return string.Empty + Encoding.ASCII.GetString(word0) + Encoding.ASCII.GetString(word1) + Encoding.ASCII.GetString(word2);// report string buffer
         }
 
         public string read_partname()
@@ -372,13 +369,13 @@ namespace ElvoLio
         {
             send_request(addr);
             System.Threading.Thread.Sleep(4); // wait for table to update
-            var data = new byte[(int)8];             // New array
+            var data = new byte[8];             // New array
             uint numBytesfromSIM = FTDI_read((UInt32)data.Length, ref data);
             // A short reply or a wrong address is replaced by eight zero bytes, so the returned
             // object always has valid lengths.
             if ((numBytesfromSIM != 8) || (data[0] != (byte)addr))
             {
-                data = new byte[(int)8];
+                data = new byte[8];
             }
             return new Spare_Read(data);
         }
@@ -469,24 +466,20 @@ namespace ElvoLio
 
         public static int calc_percentto_SFP(double percent)
         {
-            int returndata = 0;
             try
             {
                 // The cast truncates toward zero rather than rounding.
-                returndata = checked((int)(percent * SFP200_Simpleflash.CalValType_Float.max));
+                return checked((int)(percent * SFP200_Simpleflash.CalValType_Float.max));
             }
             catch (Exception)
             {
                 throw new Exception("Conversion of double to int for SFP calibration value was out of bounds!");
             }
-            return returndata;
         }
 
         public static double calc_SFP_topercent(int calibration_value)
         {
-            double per = 0;
-            per = (double)calibration_value / SFP200_Simpleflash.CalValType_Float.max;
-            return per;
+            return (double)calibration_value / SFP200_Simpleflash.CalValType_Float.max;
         }
     }
 }
