@@ -273,7 +273,7 @@ namespace SFP200_Simpleflash {
 			ftdiDevice.GetDeviceList(ftdiDeviceList);
 
 			//Add FTDI devices to the GUI selection list
-			for (int i = 0; i < (long)numDevs; i++)
+			for (int i = 0; i < numDevs; i++)
 				comboBox.Items.Add(ftdiDeviceList[i].SerialNumber.ToString());
 
 
@@ -295,8 +295,7 @@ namespace SFP200_Simpleflash {
 			}
 
 			// Read complete packets directly from rom/flash library .bin file
-			byte[] file = File.ReadAllBytes(open_file_dialog.FileName);
-			padded = file;
+			padded = File.ReadAllBytes(open_file_dialog.FileName);
 			label_string.fw_name = open_file_dialog.SafeFileName;
 			// Grab the checksum from the last 4 bytes of the file
 			checksum = ((uint)padded[padded.Length - 1]) << 24;
@@ -341,8 +340,7 @@ namespace SFP200_Simpleflash {
 				return;
 			}
 			// Read complete packets directly from rom/flash library .bin file
-			byte[] file = File.ReadAllBytes(open_file_dialog.FileName);
-			padded = file;
+			padded = File.ReadAllBytes(open_file_dialog.FileName);
 			label_string.fw_name = open_file_dialog.SafeFileName;
 			// Grab the checksum from the last 4 bytes of the file
 			checksum = ((uint)padded[padded.Length - 1]) << 24;
