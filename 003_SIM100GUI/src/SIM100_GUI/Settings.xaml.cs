@@ -1093,7 +1093,7 @@ namespace SIM100_GUI
             }
             // Fields missing from the JSON keep their default of zero. Nothing is sent to the
             // device until Write is pressed.
-            Calibration_Settings_Parsed csp = (Calibration_Settings_Parsed)JsonConvert.DeserializeObject<Calibration_Settings_Parsed>(File.ReadAllText(openFileDialog.FileName));
+            Calibration_Settings_Parsed csp = JsonConvert.DeserializeObject<Calibration_Settings_Parsed>(File.ReadAllText(openFileDialog.FileName));
             Textbox_VP_Calib.Text = csp.Calib_BatteryPos.ToString();
             Textbox_VP_Offset.Text = csp.Offset_BatteryPos.ToString();
 
