@@ -70,15 +70,13 @@ namespace OxyWrapper
 		{
 			foreach (Datum d in datums)
 			{
-				DataPoint p = new DataPoint(d.x, d.y);
-				(model.Series[propertyindex] as LineSeries).Points.Add(p);
+				(model.Series[propertyindex] as LineSeries).Points.Add(new DataPoint(d.x, d.y));
 			}
 		}
 
 		public void add_data(Datum datum, int propertyindex = 0)
 		{
-			DataPoint p = new DataPoint(datum.x, datum.y);
-			(model.Series[propertyindex] as LineSeries).Points.Add(p);
+			(model.Series[propertyindex] as LineSeries).Points.Add(new DataPoint(datum.x, datum.y));
 		}
 
 		public void add_data(double x, double y, int propertyindex = 0)
